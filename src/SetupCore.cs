@@ -1,0 +1,136 @@
+using System.IO;
+using System.Net.Http.Json;
+using System.Security.Cryptography.X509Certificates;
+using System.ServiceProcess;
+using ALNOLIA.HealthAgent;
+using ALNOLIA.HealthAgent.Service;
+using Microsoft.Win32;
+using SInv.Core;
+
+namespace ALNOLIA.HealthAgent.Setup;
+
+/// <summary>What the wizard collects.</summary>
+public sealed record SetupOptions
+{
+    public PairingCode? Pairing { get; init; }
+    public string DeviceName { get; init; } = Environment.MachineName;
+
+    /// <summary>Installed PowerShell: pwsh.exe or powershell.exe.</summary>
+    public string PowerShellPath { get; init; } = SetupModel.PowerShells().FirstOrDefault().Item2 ?? "";
+
+    public bool LocalSystem { get; init; }
+
+    public int MaxTimeoutSeconds { get; init; } = 900;
+    public int MaxOutputCharacters { get; init; } = 64 * 1024;
+}
+
+/// <summary>Pure model bits of the installer, testable without WPF.</summary>
+public static class SetupModel
+{
+    /// <summary>Installed PowerShells as (label, path), pwsh 7 first.</summary>
+    public static List<(string, string)> PowerShells()
+    {
+        List<(string, string)> found = [];
+        string pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+        foreach (string flavour in new[] { "7", "7-preview" })
+        {
+            string path = Path.Combine(pf, "PowerShell", flavour, "pwsh.exe");
+            if (File.Exists(path)) found.Add(($"PowerShell 7 ({path})", path));
+        }
+        string ps5 = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.System),
+            @"WindowsPowerShell\v1.0\powershell.exe");
+        if (File.Exists(ps5)) found.Add(("Windows PowerShell 5.1", ps5));
+        return found;
+    }
+
+    public static PairingCode ParsePairing(string text)
+    {
+        PairingCode pairing = Codes.Decode<PairingCode>(text, "dkgha-kopplung:");
+        pairing.Validate();
+        return pairing;
+    }
+
+    /// <summary>Semantic input validation.</summary>
+    public static void Validate(SetupOptions o)
+    {
+        if (o.Pairing is null) throw new InvalidDataException(Lang.T("Bitte den Kopplungscode aus der App einfügen."));
+        o.Pairing.Validate();
+        if (string.IsNullOrWhiteSpace(o.DeviceName) || o.DeviceName.Length > 120)
+            throw new InvalidDataException(Lang.T("Bitte einen Gerätenamen mit höchstens 120 Zeichen angeben."));
+        // Reject a wrong interpreter here instead of failing silently at run time.
+        if (!Path.IsPathFullyQualified(o.PowerShellPath) || !File.Exists(o.PowerShellPath)
+            || Path.GetFileName(o.PowerShellPath).ToLowerInvariant() is not ("pwsh.exe" or "powershell.exe"))
+            throw new InvalidDataException(Lang.T("Bitte die vorhandene powershell.exe bzw. pwsh.exe wählen."));
+        if (o.MaxTimeoutSeconds is < 1 or > 86_400 || o.MaxOutputCharacters is < 1024 or > 262_144)
+            throw new InvalidDataException(Lang.T("Ungültige Ausführungsgrenzen."));
+    }
+
+    public static AgentSettings Settings(SetupOptions o, AgentIdentity identity) => AgentFiles.Settings(
+        SetupCore.DataRoot,
+        Path.Combine(SetupCore.DataRoot, "state"),
+        o.Pairing!,
+        identity.AgentId,
+        o.DeviceName.Trim(),
+        new Dictionary<string, string> { ["powershell"] = o.PowerShellPath },
+        o.MaxTimeoutSeconds,
+        o.MaxOutputCharacters);
+
+    /// <summary>How far a connection test got.</summary>
+    public enum Link { Known, Unknown, WrongServer, Unreachable }
+
+    /// <summary>Can this agent reach the bridge and is it known there?</summary>
+    public static async Task<(bool IsKnown, string Message)> TestConnectionAsync(AgentIdentity identity, PairingCode pairing)
+    {
+        (Link link, string message) = await CheckLinkAsync(identity, pairing);
+        return (link == Link.Known, message);
+    }
+
+    public static async Task<(Link Link, string Message)> CheckLinkAsync(AgentIdentity identity, PairingCode pairing)
+    {
+        string? seen = null;
+        try
+        {
+            using X509Certificate2 cert = SelfSigned.LoadForTls(identity.ClientPfx);
+            using HttpClientHandler handler = new()
+            {
+                ClientCertificates = { cert },
+                ClientCertificateOptions = ClientCertificateOption.Manual,
+                AllowAutoRedirect = false,
+                UseCookies = false,
+                UseProxy = false,
+                SslProtocols = System.Security.Authentication.SslProtocols.Tls12 | System.Security.Authentication.SslProtocols.Tls13,
+                // Trust is the pairing code's certificate hash, nothing else.
+                ServerCertificateCustomValidationCallback = (_, server, _, _) =>
+                    (seen = server is null ? null : Codes.Sha256(server)) is not null
+                    && seen.Equals(pairing.BridgeCertificateSha256, StringComparison.OrdinalIgnoreCase),
+            };
+            using HttpClient http = new(handler) { BaseAddress = new Uri(pairing.ServerUrl), Timeout = TimeSpan.FromSeconds(15) };
+            using HttpResponseMessage response = await http.PostAsJsonAsync($"v1/agents/{identity.AgentId}/heartbeat",
+                new { agentId = identity.AgentId, os = Environment.OSVersion.ToString(), sentAt = DateTimeOffset.UtcNow });
+            return response.StatusCode switch
+            {
+                System.Net.HttpStatusCode.NoContent => (Link.Known, Lang.T("Verbunden: Die App kennt dieses Gerät, die Verbindung ist verschlüsselt und beidseitig geprüft.")),
+                System.Net.HttpStatusCode.Unauthorized => (Link.Unknown, Lang.T("Die App ist erreichbar, kennt dieses Gerät aber noch nicht – Gerätecode in der App hinzufügen.")),
+                _ => (Link.Unreachable, Lang.F("Die App antwortet mit HTTP {0}.", (int)response.StatusCode)),
+            };
+        }
+        catch (HttpRequestException) when (seen is not null
+                                           && !seen.Equals(pairing.BridgeCertificateSha256, StringComparison.OrdinalIgnoreCase))
+        {
+            return (Link.WrongServer, Lang.F("Die Gegenstelle hat ein anderes Zertifikat als im Kopplungscode ({0} …) – falsche Adresse oder veralteter Kopplungscode.", Codes.Short(seen)));
+        }
+        catch (HttpRequestException) when (seen is not null)
+        {
+            return (Link.Unknown, Lang.T("Die App ist erreichbar, kennt dieses Gerät aber noch nicht – Gerätecode in der App unter „Gerät hinzufügen“ einfügen."));
+        }
+        catch (HttpRequestException ex)
+        {
+            return (Link.Unreachable, Lang.F("Die App ist nicht erreichbar ({0}). Läuft die App mit eingeschaltetem Health Agent, und ist der Port in der Firewall offen?", ex.InnerException?.Message ?? ex.Message));
+        }
+        catch (TaskCanceledException)
+        {
+            return (Link.Unreachable, Lang.T("Keine Antwort von der App (Zeitüberschreitung). Adresse, Port und Firewall prüfen."));
+        }
+    }
+}
