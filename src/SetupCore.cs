@@ -1,5 +1,7 @@
+using System.Diagnostics;
 using System.IO;
 using System.Net.Http.Json;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceProcess;
 using ALNOLIA.HealthAgent;
@@ -133,4 +135,95 @@ public static class SetupModel
             return (Link.Unreachable, Lang.T("Keine Antwort von der App (Zeitüberschreitung). Adresse, Port und Firewall prüfen."));
         }
     }
+}
+
+/// <summary>Installs, updates and removes the agent service.</summary>
+public static class SetupCore
+{
+    const string ServiceName = "ALNOLIAHealthAgent", DisplayName = "IT SB Health Agent";
+    const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + ServiceName;
+
+    public static string DataRoot { get; } = Folder(Environment.SpecialFolder.CommonApplicationData);
+    static string ProgramDir { get; } = Folder(Environment.SpecialFolder.ProgramFiles);
+    static string Folder(Environment.SpecialFolder root) => Path.Combine(Environment.GetFolderPath(root), "ALNOLIA", "HealthAgent");
+
+    public sealed record Existing(PairingCode Pairing, AgentSettings Settings, AgentIdentity Identity, bool LocalSystem);
+
+    public static Existing? LoadExisting(string? root) => AgentFiles.Load(root ?? DataRoot) is var (settings, identity)
+        ? new(settings.Pairing, settings, identity, Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\" + ServiceName, "ObjectName", null) is "LocalSystem")
+        : null;
+
+    public static void Install(SetupOptions options, AgentIdentity identity, Action<int, string> progress)
+    {
+        progress(0, Lang.T("Prüfen …"));
+        SetupModel.Validate(options);
+        progress(10, Lang.T("Anhalten …"));
+        bool exists = StopService();
+        progress(20, Lang.T("Kopieren …"));
+        Microsoft.VisualBasic.FileIO.FileSystem.CopyDirectory(AppContext.BaseDirectory, ProgramDir, overwrite: true);
+        progress(50, Lang.T("Speichern …"));
+        AgentFiles.Save(SetupModel.Settings(options, identity), identity);
+        progress(60, Lang.T("Einrichten …"));
+        Sc(exists ? "config" : "create", ServiceName, "binPath=", $"\"{Path.Combine(ProgramDir, "ALNOLIA.HealthAgent.Service.exe")}\"", "start=", "auto",
+            "obj=", options.LocalSystem ? "LocalSystem" : @"NT AUTHORITY\LocalService", "password=", "", "DisplayName=", DisplayName);
+        progress(70, Lang.T("Registrieren …"));
+        string setup = $"\"{Path.Combine(ProgramDir, "Setup.exe")}\"";
+        foreach ((string name, string value) in new[] { ("DisplayName", DisplayName), ("Publisher", "ALNOLIA"), ("InstallLocation", ProgramDir),
+                     ("UninstallString", setup + " /uninstall"), ("QuietUninstallString", setup + " /silent /uninstall") })
+            Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + UninstallKey, name, value);
+        progress(80, Lang.T("Starten …"));
+        using ServiceController service = new(ServiceName);
+        service.Start();
+        service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(1));
+    }
+
+    public static bool Uninstall(bool purge, Action<string> reportLine)
+    {
+        if (StopService())
+        {
+            Sc("delete", ServiceName);
+            reportLine(ServiceName);
+        }
+        if (Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + UninstallKey, "DisplayName", null) is not null)
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(UninstallKey);
+            reportLine(UninstallKey);
+        }
+        bool reboot = false;
+        foreach (string folder in new[] { ProgramDir, DataRoot }.Take(purge ? 2 : 1).Where(Directory.Exists))
+        {
+            try { Directory.Delete(folder, recursive: true); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                // In use, such as Setup.exe itself
+                foreach (string left in Directory.EnumerateFileSystemEntries(folder, "*", SearchOption.AllDirectories).Reverse().Append(folder))
+                    reboot |= MoveFileEx(left, null, 4 /* MOVEFILE_DELAY_UNTIL_REBOOT */);
+            }
+            reportLine(folder);
+        }
+        return reboot;
+    }
+
+    static bool StopService()
+    {
+        using ServiceController? service = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == ServiceName);
+        if (service is null) return false;
+        if (service.Status != ServiceControllerStatus.Stopped)
+        {
+            service.Stop();
+            service.WaitForStatus(ServiceControllerStatus.Stopped);
+        }
+        return true;
+    }
+
+    static void Sc(params string[] args)
+    {
+        using Process sc = Process.Start(new ProcessStartInfo("sc.exe", args) { RedirectStandardOutput = true, CreateNoWindow = true })!;
+        string output = sc.StandardOutput.ReadToEnd();
+        sc.WaitForExit();
+        if (sc.ExitCode != 0) throw new InvalidOperationException(output.Trim());
+    }
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+    static extern bool MoveFileEx(string existing, string? target, int flags);
 }
