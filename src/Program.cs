@@ -83,7 +83,7 @@ public static class Program
             DeviceName = arg("name") ?? existing?.Settings.DeviceName ?? Environment.MachineName,
             PowerShellPath = arg("powershell")
                              ?? existing?.Settings.Interpreters.GetValueOrDefault("powershell")
-                             ?? SetupModel.PowerShells().FirstOrDefault().Item2 ?? "",
+                             ?? SetupModel.PowerShells().FirstOrDefault().Path ?? "",
             LocalSystem = flag("system") || (existing?.LocalSystem ?? false)
         };
 

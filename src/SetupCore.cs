@@ -18,7 +18,7 @@ public sealed record SetupOptions
     public string DeviceName { get; init; } = Environment.MachineName;
 
     /// <summary>Installed PowerShell: pwsh.exe or powershell.exe.</summary>
-    public string PowerShellPath { get; init; } = SetupModel.PowerShells().FirstOrDefault().Item2 ?? "";
+    public string PowerShellPath { get; init; } = SetupModel.PowerShells().FirstOrDefault().Path ?? "";
 
     public bool LocalSystem { get; init; }
 
@@ -30,7 +30,7 @@ public sealed record SetupOptions
 public static class SetupModel
 {
     /// <summary>Installed PowerShells as (label, path), pwsh 7 first.</summary>
-    public static List<(string, string)> PowerShells()
+    public static List<(string Label, string Path)> PowerShells()
     {
         List<(string, string)> found = [];
         string pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);

@@ -10,7 +10,7 @@ namespace ALNOLIA.HealthAgent.Setup;
 public sealed class SetupWindow : Window
 {
     SetupCore.Existing? existing = SetupCore.LoadExisting(null);
-    readonly List<(string, string)> shells = SetupModel.PowerShells();
+    readonly List<(string Label, string Path)> shells = SetupModel.PowerShells();
     readonly TextBox code = new(), name = new(), deviceCode = new() { IsReadOnly = true, TextWrapping = TextWrapping.Wrap };
     readonly ComboBox shell = new();
     readonly CheckBox system = new() { Content = "LocalSystem" };
@@ -24,8 +24,8 @@ public sealed class SetupWindow : Window
         Width = 520;
         Height = 480;
         name.Text = existing?.Settings.DeviceName ?? Environment.MachineName;
-        shell.ItemsSource = shells.Select(s => s.Item1);
-        shell.SelectedIndex = Math.Max(0, shells.FindIndex(s => s.Item2 == existing?.Settings.Interpreters.GetValueOrDefault("powershell")));
+        shell.ItemsSource = shells.Select(s => s.Label);
+        shell.SelectedIndex = Math.Max(0, shells.FindIndex(s => s.Path == existing?.Settings.Interpreters.GetValueOrDefault("powershell")));
         system.IsChecked = existing?.LocalSystem;
         test.IsEnabled = existing is not null;
         install.Click += async (_, _) => await Install();
@@ -48,7 +48,7 @@ public sealed class SetupWindow : Window
             {
                 Pairing = code.Text.Trim() is { Length: > 0 } text ? SetupModel.ParsePairing(text) : existing?.Pairing,
                 DeviceName = name.Text,
-                PowerShellPath = shells.ElementAtOrDefault(shell.SelectedIndex).Item2 ?? "",
+                PowerShellPath = shells.ElementAtOrDefault(shell.SelectedIndex).Path ?? "",
                 LocalSystem = system.IsChecked == true,
             };
             SetupModel.Validate(options);
